@@ -69,7 +69,8 @@ namespace DrameTec.Postback4
 		TypeError = 3
 	}
 
-	[System.Web.UI.DefaultPropertyAttribute("ServerFileName")]
+	[System.ComponentModel.DefaultPropertyAttribute("ServerFileName")]
+	[Designer(typeof(DrameTec.Postback.Designer.PostbackDesigner))]
 	public class Postback4 : System.Web.UI.Control
 	{
 		private string _event;
