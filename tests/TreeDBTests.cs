@@ -136,10 +136,9 @@ namespace BackEnd.Tests
 		[Fact]
 		public void ExamplePageTreeMethodChangesItsDatabase()
 		{
-			string path = Path.Combine(PageHost.SiteDir, "tree.db");
-			if (!File.Exists(path))
-				NewTree(path);
-			string[] response = PageHost.Site.Request("Default.aspx", "<ob_post eventname=\"Tree\"><param name=\"eventType\"><![CDATA[Add]]></param>" +
+			PageHost site = PageHost.Site;
+			string path = NewTree(Path.Combine(PageHost.SiteDir, "tree.db"));
+			string[] response = site.Request("Default.aspx", "<ob_post eventname=\"Tree\"><param name=\"eventType\"><![CDATA[Add]]></param>" +
 				"<param name=\"eventData\"><![CDATA[b|page|From the page||false]]></param></ob_post>");
 			Assert.Equal("1", response[2]);
 			Assert.Equal("b|From the page|2", Rows(path, "SELECT parent_id, html, level_index FROM tree WHERE html LIKE 'From%'"));
