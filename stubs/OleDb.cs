@@ -67,6 +67,7 @@ namespace System.Data.OleDb
 		public OleDbConnection Connection;
 		public OleDbTransaction Transaction;
 		public string CommandText;
+		public OleDbParameterCollection Parameters = new OleDbParameterCollection();
 
 		public OleDbCommand()
 		{
@@ -79,7 +80,10 @@ namespace System.Data.OleDb
 
 		private SqliteCommand ToSqlite()
 		{
-			return new SqliteCommand(CommandText, Connection.Sqlite, Transaction == null ? null : Transaction.Sqlite);
+			SqliteCommand command = new SqliteCommand(CommandText, Connection.Sqlite, Transaction == null ? null : Transaction.Sqlite);
+			foreach (object value in Parameters.Values)
+				command.Parameters.AddWithValue(null, value);
+			return command;
 		}
 
 		public int ExecuteNonQuery()
@@ -90,6 +94,17 @@ namespace System.Data.OleDb
 		public OleDbDataReader ExecuteReader()
 		{
 			return new OleDbDataReader(ToSqlite().ExecuteReader());
+		}
+	}
+
+	// OLE DB binds parameters by position, to the ? marks in order: their names are not used
+	public class OleDbParameterCollection
+	{
+		internal Collections.ArrayList Values = new Collections.ArrayList();
+
+		public void AddWithValue(string parameterName, object value)
+		{
+			Values.Add(value);
 		}
 	}
 

@@ -29,6 +29,8 @@ namespace BackEnd.Tests
 						File.WriteAllText(Path.Combine(SiteDir, "Target.aspx"),
 							"<%@ Page Language=\"C#\" %>\n<%@ Register TagPrefix=\"ob\" Namespace=\"DrameTec.Postback4\" Assembly=\"DrameTec.Postback4\" %>\n" +
 							"<html><body><ob:Postback4 runat=\"server\" ServerFileName=\"Other.aspx\" /></body></html>\n");
+						File.WriteAllText(Path.Combine(SiteDir, "Void.aspx"),
+							"<%@ Page Language=\"C#\" Inherits=\"DrameTec.Postback4.OboutPage\" %>\n<script runat=\"server\">public void Nothing() { }</script>\n<html><body></body></html>\n");
 						host = (PageHost)ApplicationHost.CreateApplicationHost(typeof(PageHost), "/", SiteDir);
 					}
 					return host;

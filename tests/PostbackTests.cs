@@ -31,6 +31,8 @@ namespace BackEnd.Tests
 			string[] response = Post("Sum", "<param name=\"b\"><![CDATA[40]]></param><param name=\"a\"><![CDATA[2]]></param>");
 			Assert.Equal("200", response[0]);
 			Assert.Equal("42", response[2]);
+
+			Assert.Equal("", PageHost.Site.Request("Void.aspx", "<ob_post eventname=\"Nothing\"></ob_post>")[2]);
 		}
 
 		[Fact]
@@ -47,6 +49,7 @@ namespace BackEnd.Tests
 		{
 			Assert.Contains("<script><![CDATA[throw new ReferenceError(\"NotImplementedException: Could not find a method named 'Missing'.\");]]></script>",
 				Post("Missing", "")[2]);
+			Assert.Contains("throw new ReferenceError(\"NotImplementedException: Could not find a method named 'C:\\\\Temp\\nx'.\");", Post("C:\\Temp&#10;x", "")[2]);
 
 			string badType = Post("Sum", "<param name=\"a\"><![CDATA[two]]></param><param name=\"b\"><![CDATA[40]]></param>")[2];
 			Assert.Contains("throw new TypeError(\"InvalidCastException: ", badType);

@@ -113,7 +113,7 @@ namespace BackEnd.Tests
 		public void NamedTableWithNumericFields()
 		{
 			string path = Path.GetTempFileName();
-			Execute(path, "CREATE TABLE nodes (node_id integer, parent_node integer, caption text, image text, depth integer, is_open text)");
+			Execute(path, "CREATE TABLE nodes (node_id integer, parent_node integer, caption text, image integer, depth integer, is_open text)");
 			for (int id = 1; id <= 3; id++)
 				Execute(path, "INSERT INTO nodes VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", id, id == 1 ? null : (object)(id - 1), "node " + id, "", id - 1, "true");
 			TreeDB tree = new TreeDB();
@@ -121,12 +121,12 @@ namespace BackEnd.Tests
 			tree.FieldName_ID("node_id", "numeric");
 			tree.FieldName_Parent("parent_node", "numeric");
 			tree.FieldName_Html("caption");
-			tree.FieldName_Icon("image");
+			tree.FieldName_Icon("image", "numeric");
 			tree.FieldName_LevelIndex("depth", "numeric");
 			tree.FieldName_Expanded("is_open");
 			string nodes = "SELECT node_id, parent_node, depth FROM nodes ORDER BY node_id";
 
-			Assert.Equal(1, Process(path, "Add", "1|4|four|i.gif|false", tree));
+			Assert.Equal(1, Process(path, "Add", "1|4|four||false", tree));
 			Assert.Equal(1, Process(path, "UpdateLevel", "4,2", tree));
 			Assert.Equal("1||0;2|4|2;3|2|3;4|1|1", Rows(path, nodes));
 			Assert.Equal(1, Process(path, "Remove", "4", tree));

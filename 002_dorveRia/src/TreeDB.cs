@@ -50,6 +50,7 @@ namespace dorveRia
 		{
 			string[] aData = EventData.Split('|');
 
+			OleDbCommand oComm = new OleDbCommand();
 			string sqlQuery = "INSERT INTO " + DBTableName +
 				"(" +
 				NodeParentField + ", " +
@@ -60,17 +61,16 @@ namespace dorveRia
 				NodeExpandedField +
 				")" +
 				"SELECT " +
-				(NodeParentFieldType == "text" ? "'" + aData[0].Replace("'", "''") + "'" : aData[0]) + ", " +
-				(NodeIdFieldType == "text" ? "'" + aData[1].Replace("'", "''") + "'" : aData[1]) + ", " +
-				(NodeHtmlFieldType == "text" ? "'" + aData[2].Replace("'", "''") + "'" : aData[2]) + ", " +
-				(NodeIconFieldType == "text" ? "'" + aData[3].Replace("'", "''") + "'" : aData[3]) + ", " +
+				(NodeParentFieldType == "text" ? "'" + aData[0].Replace("'", "''") + "'" : Param(oComm, aData[0])) + ", " +
+				(NodeIdFieldType == "text" ? "'" + aData[1].Replace("'", "''") + "'" : Param(oComm, aData[1])) + ", " +
+				(NodeHtmlFieldType == "text" ? "'" + aData[2].Replace("'", "''") + "'" : Param(oComm, aData[2])) + ", " +
+				(NodeIconFieldType == "text" ? "'" + aData[3].Replace("'", "''") + "'" : Param(oComm, aData[3])) + ", " +
 				NodeLevelIndexField + " + 1, " +
-				(NodeExpandedFieldType == "text" ? "'" + aData[4].Replace("'", "''") + "'" : aData[4]) + " " +
+				(NodeExpandedFieldType == "text" ? "'" + aData[4].Replace("'", "''") + "'" : Param(oComm, aData[4])) + " " +
 				"FROM " + DBTableName + " " +
 				"WHERE " + NodeIdField + " = " +
-				(NodeIdFieldType == "text" ? "'" + aData[0].Replace("'", "''") + "'" : aData[0]);
+				(NodeIdFieldType == "text" ? "'" + aData[0].Replace("'", "''") + "'" : Param(oComm, aData[0]));
 
-			OleDbCommand oComm = new OleDbCommand();
 			oComm.Connection = oConn;
 			oComm.Transaction = oTran;
 			oComm.CommandText = sqlQuery;
@@ -84,14 +84,14 @@ namespace dorveRia
 		{
 			string[] aData = EventData.Split('|');
 
+			OleDbCommand oComm = new OleDbCommand();
 			string sqlQuery = "UPDATE " + DBTableName + " " +
 				"SET " +
 				NodeHtmlField + " = " +
-				(NodeHtmlFieldType == "text" ? "'" + aData[1].Replace("'", "''") + "'" : aData[1]) + " " +
+				(NodeHtmlFieldType == "text" ? "'" + aData[1].Replace("'", "''") + "'" : Param(oComm, aData[1])) + " " +
 				"WHERE " + NodeIdField + " = " +
-				(NodeIdFieldType == "text" ? "'" + aData[0].Replace("'", "''") + "'" : aData[0]);
+				(NodeIdFieldType == "text" ? "'" + aData[0].Replace("'", "''") + "'" : Param(oComm, aData[0]));
 
-			OleDbCommand oComm = new OleDbCommand();
 			oComm.Connection = oConn;
 			oComm.Transaction = oTran;
 			oComm.CommandText = sqlQuery;
@@ -105,6 +105,7 @@ namespace dorveRia
 		{
 			//EventData is delimited by | characters, each index contains one removed node id
 			string[] aData = EventData.Split('|');
+			OleDbCommand oComm = new OleDbCommand();
 
 			string sIds = "";
 			foreach (string sId in aData)
@@ -114,24 +115,24 @@ namespace dorveRia
 				if (NodeIdFieldType == "text")
 					sIds = sIds + "'" + sId.Replace("'", "''") + "'";
 				else
-					sIds = sIds + sId;
+					sIds = sIds + Param(oComm, sId);
 			}
 
 			do
 			{
 				//delete all nodes
 				string sqlQuery = "DELETE FROM " + DBTableName + " WHERE " + NodeIdField + " IN (" + sIds + ")";
-				OleDbCommand oComm = new OleDbCommand();
 				oComm.Connection = oConn;
 				oComm.Transaction = oTran;
 				oComm.CommandText = sqlQuery;
 				oComm.ExecuteNonQuery();
 				
 				sqlQuery = "SELECT " + NodeIdField + " FROM " + DBTableName + " WHERE " + NodeParentField + " IN (" + sIds + ")";
-				oComm = new OleDbCommand(sqlQuery);
+				oComm.CommandText = sqlQuery;
 				oComm.Connection = oConn;
 				oComm.Transaction = oTran;
 				OleDbDataReader children = oComm.ExecuteReader();
+				oComm = new OleDbCommand();
 				sIds = "";
 				while(children.Read())
 				{
@@ -167,9 +168,10 @@ namespace dorveRia
 				string pid = ap[0];
 				string id = ap[1];
 
-				string sqlQuery = "SELECT " + NodeLevelIndexField + " FROM " + DBTableName + " WHERE " + NodeIdField + " = " + (NodeIdFieldType == "text" ? "'" + pid.Replace("'", "''") + "'" : pid);
+				OleDbCommand oComm = new OleDbCommand();
+				string sqlQuery = "SELECT " + NodeLevelIndexField + " FROM " + DBTableName + " WHERE " + NodeIdField + " = " + (NodeIdFieldType == "text" ? "'" + pid.Replace("'", "''") + "'" : Param(oComm, pid));
 
-				OleDbCommand oComm = new OleDbCommand(sqlQuery);
+				oComm.CommandText = sqlQuery;
 				oComm.Connection = oConn;
 				oComm.Transaction = oTran;
 				OleDbDataReader oReader = oComm.ExecuteReader();
@@ -183,21 +185,23 @@ namespace dorveRia
 				iNewLevelIndex = iNewLevelIndex + 1;
 
 				//update node parent and level index
+				oComm = new OleDbCommand();
 				sqlQuery = "UPDATE " + DBTableName + " " +
 					"SET " +
-					NodeParentField + " = " + (NodeParentFieldType == "text" ? "'" + pid.Replace("'", "''") + "'" : pid) + ", " +
+					NodeParentField + " = " + (NodeParentFieldType == "text" ? "'" + pid.Replace("'", "''") + "'" : Param(oComm, pid)) + ", " +
 					NodeLevelIndexField + " = " + (NodeLevelIndexFieldType == "text" ? "'" + iNewLevelIndex.ToString() + "'" : iNewLevelIndex.ToString()) + " " +
-					"WHERE " + NodeIdField + " = " + (NodeIdFieldType == "text" ? "'" + id.Replace("'", "''") + "'" : id);
-				oComm = new OleDbCommand(sqlQuery);
+					"WHERE " + NodeIdField + " = " + (NodeIdFieldType == "text" ? "'" + id.Replace("'", "''") + "'" : Param(oComm, id));
+				oComm.CommandText = sqlQuery;
 				oComm.Connection = oConn;
 				oComm.Transaction = oTran;
 				oComm.ExecuteNonQuery();
 
+				oComm = new OleDbCommand();
 				string Ids;
 				if (NodeIdFieldType == "text")
 					Ids = "'" + id.Replace("'", "''") + "'";
 				else
-					Ids = id;
+					Ids = Param(oComm, id);
 
 				do
 				{
@@ -206,16 +210,17 @@ namespace dorveRia
 						"SET " +
 						NodeLevelIndexField + " = " + (NodeLevelIndexFieldType == "text" ? "'" + iNewLevelIndex.ToString() + "'" : iNewLevelIndex.ToString()) + " " +
 						"WHERE " + NodeParentField + " IN (" + Ids + ")";
-					oComm = new OleDbCommand(sqlQuery);
+					oComm.CommandText = sqlQuery;
 					oComm.Connection = oConn;
 					oComm.Transaction = oTran;
 					oComm.ExecuteNonQuery();
 									
 					sqlQuery = "SELECT " + NodeIdField + " FROM " + DBTableName + " WHERE " + NodeParentField + " IN (" + Ids + ")";
-					oComm = new OleDbCommand(sqlQuery);
+					oComm.CommandText = sqlQuery;
 					oComm.Connection = oConn;
 					oComm.Transaction = oTran;
 					oReader = oComm.ExecuteReader();
+					oComm = new OleDbCommand();
 					Ids = "";
 					while(oReader.Read())
 					{
@@ -239,6 +244,13 @@ namespace dorveRia
 			return 1;
 		}
 
+
+		//a value for a field that is not text: a parameter of the command, at the ? that it returns
+		private string Param(OleDbCommand oComm, string sValue)
+		{
+			oComm.Parameters.AddWithValue("?", sValue);
+			return "?";
+		}
 
 		public int Process()
 		{

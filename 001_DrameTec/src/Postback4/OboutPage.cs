@@ -60,6 +60,7 @@ namespace DrameTec.Postback4
 							if (retVal != null) {
 								pb1.Write(retVal.ToString());
 							}
+							break;
 						}
 					}
 					// if no event was found, throw an error and display it to the client
@@ -71,11 +72,13 @@ namespace DrameTec.Postback4
 			}
 			catch (System.NotImplementedException ex)
 			{
-				pb1.ThrowException(ExceptionType.ReferenceError, ex.GetType().Name + ": " + ex.Message.Replace("\"","\\\""));
+				pb1.ThrowException(ExceptionType.ReferenceError, ex.GetType().Name + ": " + ex.Message.Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n"));
 			}
 			catch (Exception ex)
 			{
-				pb1.ThrowException(ExceptionType.TypeError, ex.GetType().Name + ": " + ex.Message.Replace("\"","\\\""));
+				if (ex is TargetInvocationException)
+					ex = ex.InnerException;
+				pb1.ThrowException(ExceptionType.TypeError, ex.GetType().Name + ": " + ex.Message.Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n"));
 			}
 		}
 		

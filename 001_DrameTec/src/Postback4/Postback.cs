@@ -155,7 +155,7 @@ namespace DrameTec.Postback4
 		public void EndResponse()
 		{
 			if ((_responseData == null) & (this._responseScript == null))
-				return;
+				_responseData = new StringBuilder();
 			Page.Response.Clear();
 			// Response (Client) is waiting a valid XML request. The data that will be received is either:
 			// 1. A javascript methods (between the script tag) that will get executed on the client
