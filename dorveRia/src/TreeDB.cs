@@ -145,9 +145,7 @@ namespace dorveRia
 					}
 					else
 					{
-						int iId = children.GetInt32(0);
-						string sId = iId.ToString();
-						sIds = sIds + sId;	
+						sIds = sIds + children.GetInt32(0).ToString();
 					}
 				}
 			
@@ -233,8 +231,7 @@ namespace dorveRia
 						}
 						else
 						{
-							string sChildId = oReader.GetInt32(0).ToString();
-							Ids = Ids + sChildId;
+							Ids = Ids + oReader.GetInt32(0).ToString();
 						}
 					}
 				

@@ -69,7 +69,7 @@ namespace DrameTec.Postback4
 		TypeError = 3
 	}
 
-	[System.ComponentModel.DefaultPropertyAttribute("ServerFileName")]
+	[DefaultProperty("ServerFileName")]
 	[Designer(typeof(DrameTec.Postback.Designer.PostbackDesigner))]
 	public class Postback4 : System.Web.UI.Control
 	{
@@ -154,7 +154,7 @@ namespace DrameTec.Postback4
 		/// </summary>
 		public void EndResponse()
 		{
-			if ((_responseData == null) & (this._responseScript == null))
+			if ((_responseData == null) && (this._responseScript == null))
 				_responseData = new StringBuilder();
 			Page.Response.Clear();
 			// Response (Client) is waiting a valid XML request. The data that will be received is either:
