@@ -72,16 +72,22 @@ namespace DrameTec.Postback4
 			}
 			catch (System.NotImplementedException ex)
 			{
-				pb1.ThrowException(ExceptionType.ReferenceError, ex.GetType().Name + ": " + ex.Message.Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n"));
+				pb1.ThrowException(ExceptionType.ReferenceError, ex.GetType().Name + ": " + ScriptString(ex.Message));
 			}
 			catch (Exception ex)
 			{
 				if (ex is TargetInvocationException)
 					ex = ex.InnerException;
-				pb1.ThrowException(ExceptionType.TypeError, ex.GetType().Name + ": " + ex.Message.Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n"));
+				pb1.ThrowException(ExceptionType.TypeError, ex.GetType().Name + ": " + ScriptString(ex.Message));
 			}
 		}
 		
+		// the text of a double-quoted JavaScript string
+		private static string ScriptString(string text)
+		{
+			return text.Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n");
+		}
+
 		private static bool IsPageMethod(MethodInfo method)
 		{
 			Type declaringType = method.DeclaringType;
